@@ -1,0 +1,8 @@
+namespace FTPit.Views;
+
+public enum GenericDialogMode
+{
+    Input,
+    Confirm,
+    Info
+}
