@@ -14,6 +14,7 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using FTPit.Helpers;
+using static FTPit.Helpers.TreeHelpers;
 using FTPit.Models;
 using FTPit.Services;
 using FTPit.ViewModels;

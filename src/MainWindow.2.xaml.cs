@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
 using FTPit.Helpers;
+using static FTPit.Helpers.TreeHelpers;
 using FTPit.Models;
 using FTPit.Services;
 using FTPit.ViewModels;

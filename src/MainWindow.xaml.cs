@@ -16,6 +16,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Threading.Tasks;
 using FTPit.Helpers;
+using static FTPit.Helpers.TreeHelpers;
 using FTPit.Models;
 using FTPit.Services;
 using FTPit.ViewModels;

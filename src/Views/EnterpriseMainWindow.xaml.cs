@@ -1,4 +1,5 @@
 using FTPit.Helpers;
+using static FTPit.Helpers.TreeHelpers;
 using FTPit.Models;
 using FTPit.Services;
 using FTPit.ViewModels;
