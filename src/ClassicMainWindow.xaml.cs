@@ -47,6 +47,7 @@ public partial class ClassicMainWindow : RibbonWindow
     public ClassicMainWindow()
     {
         InitializeComponent();
+        CleanupTemp();
         var vm = new MainViewModel();
         DataContext   = vm;
         _lastDirection = string.Equals(vm.DefaultSortDirection, "Descending", StringComparison.Ordinal)

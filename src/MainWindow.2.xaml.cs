@@ -33,6 +33,7 @@ namespace FTPit
         public ModernMainWindow()
         {
             InitializeComponent();
+            CleanupTemp();
             var vm = new MainViewModel();
             DataContext = vm;
 
@@ -180,7 +181,7 @@ namespace FTPit
                 // Altrimenti costruisci il percorso unendo il percorso corrente al nome della directory.
                 vm.CurrentPath = MainViewModel.NormalizeFtpPath(vm.CurrentPath.TrimEnd('/') + "/" + item.Name);
             }
-            await vm.LoadAsync(breadcrumb: false);
+            await vm.LoadAsync(askOnError: false);
         }
 
         /// <summary>

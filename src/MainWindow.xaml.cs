@@ -49,6 +49,7 @@ namespace FTPit
         public MainWindow()
         {
             InitializeComponent();
+            CleanupTemp();
 
             var vm = new MainViewModel();
             DataContext = vm;

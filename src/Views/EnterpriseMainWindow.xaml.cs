@@ -47,6 +47,7 @@ namespace FTPit
         public EnterpriseMainWindow()
         {
             InitializeComponent();
+            CleanupTemp();
 
             var vm = new MainViewModel();
             DataContext = vm;

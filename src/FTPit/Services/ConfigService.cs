@@ -40,15 +40,15 @@ namespace FTPit.Services
                     FtpProfile profile = new FtpProfile
                     {
                         Name = "Default",
-                        FtpHost = cfg.FtpHost,
-                        FtpPort = cfg.FtpPort == 0 ? 21 : cfg.FtpPort,
-                        Username = cfg.Username,
+                        EncryptedHost = CryptoService.Protect(cfg.FtpHost ?? ""),
+                        EncryptedPort = CryptoService.Protect((cfg.FtpPort == 0 ? 21 : cfg.FtpPort).ToString()),
+                        EncryptedUsername = CryptoService.Protect(cfg.Username ?? ""),
                         EncryptedPassword = cfg.EncryptedPassword,
                         UseTls = cfg.UseTls,
                         Passive = cfg.Passive,
-                        DefaultRemotePath = string.IsNullOrWhiteSpace(cfg.DefaultRemotePath)
+                        EncryptedDefaultRemotePath = CryptoService.Protect(string.IsNullOrWhiteSpace(cfg.DefaultRemotePath)
                             ? "/"
-                            : cfg.DefaultRemotePath,
+                            : cfg.DefaultRemotePath),
                     };
                     cfg.Profiles = new List<FtpProfile> { profile };
                     cfg.AutoConnectProfileId = profile.Id;
