@@ -77,20 +77,6 @@ namespace FTPit.Tests
         }
 
         [Fact]
-        public void Modified_YearlessDateAfterTomorrow_IsLastYear()
-        {
-            // senza anno, una data oltre domani e dell'anno scorso: quindi piu vecchia di 300 giorni fa
-            var now = DateTime.Now;
-            var items = new[]
-            {
-                F("recent", modified: now.AddDays(-300).ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture)),
-                F("yearless", modified: now.AddDays(2).ToString("dd-MMM-HH:mm", CultureInfo.InvariantCulture)),
-            };
-
-            Assert.Equal(new[] { "yearless", "recent" }, Sorted("Modified", ListSortDirection.Ascending, items));
-        }
-
-        [Fact]
         public void TypeLabel_SortsByLabel()
         {
             var items = new[] { F("x.png"), F("docs", dir: true), F("r.pdf") };

@@ -78,16 +78,6 @@ namespace FTPit.Services
         {
             var result = new List<FtpItem>();
 
-            FtpListItem[] items;
-            try
-            {
-                items = await client.GetListing(remotePath);
-            }
-            catch
-            {
-                return result;
-            }
-
             if (remotePath != "/")
             {
                 result.Add(new FtpItem
@@ -98,6 +88,16 @@ namespace FTPit.Services
                     Size = null,
                     Modified = "",
                 });
+            }
+
+            FtpListItem[] items;
+            try
+            {
+                items = await client.GetListing(remotePath);
+            }
+            catch
+            {
+                return result;
             }
 
             foreach (FtpListItem item in items)

@@ -59,7 +59,7 @@ namespace FTPit.Services
 
             string domainSegment = null;
             int domainIndex = -1;
-            for (int i = 0; i < segments.Length; i++)
+            for (int i = 0; i < segments.Length - 1; i++)
             {
                 if (!LooksLikeDomain(segments[i])) continue;
                 domainSegment = segments[i];
