@@ -655,12 +655,12 @@ namespace FTPit.ViewModels
             double x = 1 - Math.Abs(hue / 60 % 2 - 1);
             (double r, double g, double b) = (int)(hue / 60) switch
             {
-                0 => (1, x, 0),
-                1 => (x, 1, 0),
-                2 => (0, 1, x),
-                3 => (0, x, 1),
-                4 => (x, 0, 1),
-                _ => (1, 0, x),
+                0 => (1.0, x, 0.0),
+                1 => (x, 1.0, 0.0),
+                2 => (0.0, 1.0, x),
+                3 => (0.0, x, 1.0),
+                4 => (x, 0.0, 1.0),
+                _ => (1.0, 0.0, x),
             };
             var c = Color.FromRgb((byte)(r * 220), (byte)(g * 220), (byte)(b * 220));
             return $"#{c.R:X2}{c.G:X2}{c.B:X2}";
@@ -717,7 +717,8 @@ namespace FTPit.ViewModels
                 GenericDialog.Info(Owner, "Errore", $"{what}.\n\n{ex.Message}");
         }
 
-        private static Window? Owner => Application.Current?.MainWindow;
+        // la finestra principale non ancora mostrata non può fare da owner
+        private static Window? Owner => Application.Current?.MainWindow is { IsLoaded: true } w ? w : null;
 
         private bool CanTransfer(object _) => Connected && !IsNavigating;
 
