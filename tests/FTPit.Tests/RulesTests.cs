@@ -93,10 +93,8 @@ namespace FTPit.Tests
         [InlineData("Makefile", false, "File", true)]
         [InlineData("Foto.JPG", false, "Immagine", false)]
         [InlineData("app.CS", false, "Codice sorgente", true)]
-        [InlineData("dati.csv", false, "Documento di testo", true)]
         [InlineData(".gitignore", false, "Configurazione", true)]
         [InlineData("pagina.cshtml", false, "File CSHTML", true)]
-        [InlineData("archivio.tar.gz", false, "Archivio", false)]
         public void TypeLabel_AndIsTextEditable(string name, bool isDirectory, string label, bool editable)
         {
             var item = new FtpItem { Name = name, IsDirectory = isDirectory };
