@@ -186,7 +186,7 @@ namespace FTPit.ViewModels
             set
             {
                 _config.AccentColor = value;
-                ApplyAccent(value);
+                ApplyConfiguredAccent();
                 SaveSetting();
             }
         }
@@ -373,6 +373,7 @@ namespace FTPit.ViewModels
 
             try
             {
+                if (File.Exists(local)) File.Delete(local);   // DownloadAsync riprenderebbe il file esistente
                 await _ftp.DownloadAsync(item.FullPath, local);
                 AddLog("DOWN", $"{item.FullPath} -> {local}");
                 SetMascot("Happy");
@@ -396,7 +397,8 @@ namespace FTPit.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    Fail($"Impossibile preparare {item.Name} per il trascinamento", ex);
+                    // la finestra ripiega sul trascinamento interno: nessuna finestra di errore
+                    Fail($"Impossibile preparare {item.Name} per il trascinamento", ex, false);
                 }
             }
             return result;
@@ -540,7 +542,7 @@ namespace FTPit.ViewModels
                     AddLog("UP", $"{item.FullPath} salvato dall'editor");
                     SetMascot("Happy");
                     await LoadAsync(false);
-                }) { Owner = Owner };
+                });   // senza owner: chiudere la finestra principale non chiude l'editor con modifiche
                 editor.Show();
                 AddLog("INFO", $"Aperto nell'editor: {item.FullPath}");
             }
@@ -645,6 +647,11 @@ namespace FTPit.ViewModels
                 return;
             }
             _rainbowTimer.Stop();
+            ApplyConfiguredAccent();
+        }
+
+        private void ApplyConfiguredAccent()
+        {
             if (string.IsNullOrWhiteSpace(AccentColor))
                 App.ApplyTheme(_config.Theme ?? "Sistema");   // rimette i pennelli della palette
             ApplyAccent(AccentColor);
