@@ -93,14 +93,14 @@ namespace FTPit.Helpers
             {
                 // Se l'anno non e stato specificato usa l'anno corrente,
                 // o il precedente se la data cade oltre domani
-                if (dt.Year < 1900)
+                if (s.Contains(':'))
                 {
                     var now = DateTime.Now;
                     int year = now.Year;
                     var candidate = new DateTime(year, dt.Month, dt.Day);
                     if (candidate.Date > now.Date.AddDays(1))
                         year--;
-                    dt = new DateTime(year, dt.Month, dt.Day);
+                    dt = dt.AddYears(year - dt.Year);
                 }
                 return dt;
             }

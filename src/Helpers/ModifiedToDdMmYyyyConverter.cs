@@ -34,13 +34,13 @@ namespace FTPit.Helpers
             if (DateTime.TryParseExact(raw, Formats, CultureInfo.InvariantCulture,
                                           DateTimeStyles.None, out var exact))
             {
-                if (exact.Year < 1900)
+                if (hasTime)
                 {
                     var now = DateTime.Now;
                     int year = now.Year;
                     if (new DateTime(year, exact.Month, exact.Day).Date > now.Date.AddDays(1))
                         year--;
-                    exact = new DateTime(year, exact.Month, exact.Day, exact.Hour, exact.Minute, 0);
+                    exact = exact.AddYears(year - exact.Year);
                 }
                 return hasTime
                     ? exact.ToString("dd-MM-yyyy HH:mm")

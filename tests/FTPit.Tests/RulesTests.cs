@@ -61,7 +61,7 @@ namespace FTPit.Tests
         }
 
         [Fact]
-        public void Modified_ParsesBothFormats_UndatedLastAscending()
+        public void Modified_ParsesBothFormats_YearlessAfterTomorrowIsLastYear_UndatedLastAscending()
         {
             var now = DateTime.Now;
             var items = new[]
@@ -70,10 +70,11 @@ namespace FTPit.Tests
                 F("nodate", modified: ""),
                 F("old", modified: "05-Jan-2001"),
                 F("lastYear", modified: now.AddYears(-1).ToString("dd-MMM-yyyy", CultureInfo.InvariantCulture)),
+                F("ahead", modified: now.AddDays(2).ToString("dd-MMM-HH:mm", CultureInfo.InvariantCulture)),
             };
 
-            Assert.Equal(new[] { "old", "lastYear", "today", "nodate" }, Sorted("Modified", ListSortDirection.Ascending, items));
-            Assert.Equal(new[] { "nodate", "today", "lastYear", "old" }, Sorted("Modified", ListSortDirection.Descending, items));
+            Assert.Equal(new[] { "old", "lastYear", "ahead", "today", "nodate" }, Sorted("Modified", ListSortDirection.Ascending, items));
+            Assert.Equal(new[] { "nodate", "today", "ahead", "lastYear", "old" }, Sorted("Modified", ListSortDirection.Descending, items));
         }
 
         [Fact]
