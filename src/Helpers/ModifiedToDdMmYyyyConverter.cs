@@ -57,10 +57,10 @@ namespace FTPit.Helpers
                 int month = monthStart.Month;
                 try
                 {
-                    var now2 = DateTime.Now;
-                    int year = now2.Year;
-                    var candidate2 = new DateTime(year, month, day);
-                    if (candidate2.Date > now2.Date.AddDays(1)) year--;
+                    var now = DateTime.Now;
+                    int year = now.Year;
+                    var candidate = new DateTime(year, month, day);
+                    if (candidate.Date > now.Date.AddDays(1)) year--;
                     var timePart = parts[2];
                     var final = new DateTime(year, month, day);
                     return $"{final:dd-MM-yyyy} {timePart}";

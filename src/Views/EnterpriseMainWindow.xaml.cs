@@ -188,14 +188,14 @@ namespace FTPit
             var ctx = new ContextMenu();
             foreach (var prof in vm.Profiles)
             {
-                var miFiles = new MenuItem
+                var miProfile = new MenuItem
                 {
                     Header = BuildProfileHeader(prof),
                     StaysOpenOnClick = false,
                 };
-                miFiles.Click += (_, __) => vm.ConnectToProfileCmd?.Execute(prof);
-                miFiles.IsEnabled = vm.ConnectToProfileCmd?.CanExecute(prof) ?? false;
-                ctx.Items.Add(miFiles);
+                miProfile.Click += (_, __) => vm.ConnectToProfileCmd?.Execute(prof);
+                miProfile.IsEnabled = vm.ConnectToProfileCmd?.CanExecute(prof) ?? false;
+                ctx.Items.Add(miProfile);
             }
 
             ctx.PlacementTarget = (UIElement)sender;
@@ -326,17 +326,17 @@ namespace FTPit
             miFiles.Click += (_, __) => vm.UploadCmd?.Execute(null);
             miFiles.IsEnabled = vm.UploadCmd?.CanExecute(null) ?? false;
 
-            var miFolder = new MenuItem { Header = "Crea cartella" };
-            miFolder.Click += (_, __) => vm.CreateFolderCmd?.Execute(null);
-            miFolder.IsEnabled = vm.CreateFolderCmd?.CanExecute(null) ?? false;
+            var miNewFolder = new MenuItem { Header = "Crea cartella" };
+            miNewFolder.Click += (_, __) => vm.CreateFolderCmd?.Execute(null);
+            miNewFolder.IsEnabled = vm.CreateFolderCmd?.CanExecute(null) ?? false;
 
-            var miUF = new MenuItem { Header = "Carica cartella" };
-            miUF.Click += (_, __) => vm.UploadFolderCmd?.Execute(null);
-            miUF.IsEnabled = vm.UploadFolderCmd?.CanExecute(null) ?? false;
+            var miFolder = new MenuItem { Header = "Carica cartella" };
+            miFolder.Click += (_, __) => vm.UploadFolderCmd?.Execute(null);
+            miFolder.IsEnabled = vm.UploadFolderCmd?.CanExecute(null) ?? false;
 
             ctx.Items.Add(miFiles);
+            ctx.Items.Add(miNewFolder);
             ctx.Items.Add(miFolder);
-            ctx.Items.Add(miUF);
 
             ctx.PlacementTarget = FileList;
             ctx.IsOpen = true;
@@ -379,10 +379,10 @@ namespace FTPit
                 if (items.Count == 0) return;
 
                 var hasDir = items.Any(x => x.IsDirectory);
-                var allFiles = items.Any(x => !x.IsDirectory);
+                var hasFile = items.Any(x => !x.IsDirectory);
 
                 // Solo file (nessuna cartella): avvia PrepareFilesForDragAsync in background
-                if (allFiles && !hasDir)
+                if (hasFile && !hasDir)
                 {
                     _prepItems = items.Where(x => !x.IsDirectory).ToList();
                     if (DataContext is MainViewModel vm)
@@ -430,13 +430,13 @@ namespace FTPit
                 return;
 
             var hasDir = items.Any(x => x.IsDirectory);
-            var allFiles = items.Any(x => !x.IsDirectory);
+            var hasFile = items.Any(x => !x.IsDirectory);
 
             var data = new DataObject();
             data.SetData(DragFormatInternalItems, items);
 
             // Drag interno (solo cartelle): nessuna logica FileDrop
-            if (hasDir || !allFiles)
+            if (hasDir || !hasFile)
             {
                 System.Windows.DragDrop.DoDragDrop(lv, data, DragDropEffects.Move);
                 return;
@@ -465,9 +465,9 @@ namespace FTPit
 
                 // Aspetta fino a 400ms per il task già in corso; se non completa, fallback immediato
                 var activeTask = _prepTask ?? vm.PrepareFilesForDragAsync(filesOnly);
-                var wasCompleted = await Task.WhenAny(activeTask, Task.Delay(400));
+                var completed = await Task.WhenAny(activeTask, Task.Delay(400));
                 IList<string>? paths = null;
-                if (wasCompleted == activeTask)
+                if (completed == activeTask)
                 {
                     try
                     {
