@@ -685,11 +685,9 @@ public partial class ClassicMainWindow : RibbonWindow
     /// <summary>Restituisce gli FtpItem selezionati nella ListView (escludendo « . » e « .. »).</summary>
     private static List<FtpItem> GetSelectedFtpItems( System.Windows.Controls.ListView list )
     {
-        var selected = list.SelectedItems.OfType<FtpItem>()
+        return list.SelectedItems.OfType<FtpItem>()
             .Where( it => it != null && it.Name != "." && it.Name != ".." )
             .ToList();
-
-        return selected;
     }
 
     #region Drag and Drop
@@ -714,7 +712,7 @@ public partial class ClassicMainWindow : RibbonWindow
         if( e.Data.GetDataPresent(DragFormatInternalItems))
         {   
             var ftpItems = e.Data.GetData(DragFormatInternalItems) as List<FtpItem>;
-            var under    = GetItemUnderMouse( list, e ) as FtpItem;
+            var under    = GetItemUnderMouse( list, e );
 
             // Se l'item target è una cartella che non sia ".", sposta gli item in quella cartella
             if( ftpItems != null && ftpItems.Count > 0 && under != null && under.IsDirectory && under.Name != "." )
@@ -736,7 +734,7 @@ public partial class ClassicMainWindow : RibbonWindow
             if( paths != null && paths.Length > 0 )
             {
                 // se sopra una cartella valida: upload nella cartella
-                var under = GetItemUnderMouse( list, e ) as FtpItem;
+                var under = GetItemUnderMouse( list, e );
                 if( under != null && under.IsDirectory && under.Name != "." && under.Name != ".." )
                     await vm.UploadFilesIntoFolder( paths, under );
                 else
@@ -858,7 +856,7 @@ public partial class ClassicMainWindow : RibbonWindow
         if (mi == "--") mi = "00";
 
         var s = $"{y}-{mo}-{d} {h}:{mi}";
-        return DateTime.TryParseExact( s, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt ) ? dt : ( DateTime? )null;
+        return DateTime.TryParseExact( s, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt ) ? dt : null;
     }
 
     private DateTime? ReadDateTimeTo()
@@ -874,7 +872,7 @@ public partial class ClassicMainWindow : RibbonWindow
         if (mi == "--") mi = "59";
 
         var s = $"{y}-{mo}-{d} {h}:{mi}";
-        return DateTime.TryParseExact( s, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt ) ? dt : ( DateTime? )null;
+        return DateTime.TryParseExact( s, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt ) ? dt : null;
     }
 
     private void FilterResetDate_Click( object sender, RoutedEventArgs e )

@@ -552,8 +552,7 @@ namespace FTPit
             p.DefaultRemotePath = string.IsNullOrEmpty(p.EncryptedDefaultRemotePath) ? "/" : CryptoService.Unprotect(p.EncryptedDefaultRemotePath);
 
             // Mostra la password decifrata nel controllo UI.
-            var pwdDecrypted = string.IsNullOrEmpty(p.EncryptedPassword) ? "" : CryptoService.Unprotect(p.EncryptedPassword);
-            PwdBox.Password = pwdDecrypted;
+            PwdBox.Password = string.IsNullOrEmpty(p.EncryptedPassword) ? "" : CryptoService.Unprotect(p.EncryptedPassword);
         }
 
         private void Profiles_Save_Click(object sender, RoutedEventArgs e)

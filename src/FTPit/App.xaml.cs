@@ -48,7 +48,7 @@ public partial class App : Application
 
         // Explicitly refresh the main window background.
         if (Current.MainWindow != null && Current.Resources.Contains("WindowBgBrush"))
-            ((System.Windows.Controls.Control)Current.MainWindow).Background =
+            Current.MainWindow.Background =
                 Current.Resources["WindowBgBrush"] as System.Windows.Media.Brush;
     }
 
@@ -97,8 +97,7 @@ public partial class App : Application
             return;
         }
 
-        var src = BuildTintedIcon(DarkenIfLight(c), 128);
-        Current.MainWindow.Icon = src;
+        Current.MainWindow.Icon = BuildTintedIcon(DarkenIfLight(c), 128);
     }
 
     // Cap the luminance of the icon glyph against a light background. Returns the

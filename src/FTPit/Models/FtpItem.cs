@@ -40,7 +40,7 @@ namespace FTPit.Models
         {
             get
             {
-                if (Name == "..") return "\uE7EA";
+                if (Name == "..") return GlyphUp;
                 if (IsDirectory) return GlyphFolder;
                 if (string.IsNullOrWhiteSpace(Ext)) return GlyphPage;
                 return GetCategory().Glyph;

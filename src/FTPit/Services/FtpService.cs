@@ -114,7 +114,7 @@ namespace FTPit.Services
                     Name = item.Name,
                     FullPath = item.FullName,
                     IsDirectory = item.Type == FtpObjectType.Directory,
-                    Size = item.Type == FtpObjectType.Directory ? (long?)null : item.Size,
+                    Size = item.Type == FtpObjectType.Directory ? null : item.Size,
                     Modified = dateStr,
                 });
             }
@@ -212,7 +212,7 @@ namespace FTPit.Services
                 using var client = CreateClient();
                 await client.Connect();
                 DateTime ts = await client.GetModifiedTime(fullPath);
-                return ts == DateTime.MinValue ? (DateTime?)null : ts;
+                return ts == DateTime.MinValue ? null : ts;
             }
             catch
             {
