@@ -90,8 +90,6 @@ public partial class ClassicMainWindow : RibbonWindow
 
     #region Event Handler
 
-    #region Events require attentation
-
     private async void FileList_MouseDoubleClick( object sender, MouseButtonEventArgs e )
     {
         if( DataContext is not MainViewModel vm ) return;
@@ -201,7 +199,6 @@ public partial class ClassicMainWindow : RibbonWindow
         }
         return sp;
     }
-    #endregion
 
     /// <summary>
     /// Forza la selezione nella ListView quando si forza il menu contestuale classico (Item)
@@ -262,7 +259,6 @@ public partial class ClassicMainWindow : RibbonWindow
         e.Handled = true;
     }
     #endregion
-    #region Events completed
     /// <summary>
     /// Choose the default download folder
     /// </summary>
@@ -485,7 +481,6 @@ public partial class ClassicMainWindow : RibbonWindow
         e.Effects = System.Windows.DragDropEffects.None;
         e.Handled = true;
     }
-    #endregion
     #endregion
     #region Commands
 

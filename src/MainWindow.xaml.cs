@@ -35,7 +35,7 @@ namespace FTPit
         private Task<IList<string>>? _prepTask;
         private List<FtpItem>? _prepItems;
 
-        // Feature: Claude mascot image assets + animation state
+        // Claude mascot image assets + animation state
         private static readonly System.Windows.Media.Imaging.BitmapImage[] _mascotFrames
             = LoadMascotFrames();
         private static readonly System.Windows.Media.Imaging.BitmapImage _mascotHappy
