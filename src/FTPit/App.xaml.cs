@@ -173,9 +173,9 @@ public partial class App : Application
     {
         try
         {
-            var val = Microsoft.Win32.Registry.CurrentUser
-                .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize")
-                ?.GetValue("AppsUseLightTheme");
+            using var key = Microsoft.Win32.Registry.CurrentUser
+                .OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
+            var val = key?.GetValue("AppsUseLightTheme");
             return val is int i && i == 0;
         }
         catch { return false; }

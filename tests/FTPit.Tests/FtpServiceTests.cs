@@ -155,11 +155,10 @@ namespace FTPit.Tests
         }
 
         [Fact]
-        public async Task List_OfMissingFolder_GivesOnlyParent()
+        public async Task List_OfMissingFolder_Throws()
         {
-            var items = await Service().ListAsync("/non-esiste");
-
-            Assert.Equal("..", Assert.Single(items).Name);
+            // l'errore arriva al chiamante, che lo mostra
+            await Assert.ThrowsAnyAsync<Exception>(() => Service().ListAsync("/non-esiste"));
         }
     }
 }

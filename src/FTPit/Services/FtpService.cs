@@ -90,15 +90,7 @@ namespace FTPit.Services
                 });
             }
 
-            FtpListItem[] items;
-            try
-            {
-                items = await client.GetListing(remotePath);
-            }
-            catch
-            {
-                return result;
-            }
+            FtpListItem[] items = await client.GetListing(remotePath, resolveModified ? FtpListOption.Modify : FtpListOption.Auto);
 
             foreach (FtpListItem item in items)
             {

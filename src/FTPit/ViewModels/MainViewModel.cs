@@ -254,6 +254,10 @@ namespace FTPit.ViewModels
             }
             catch (Exception ex)
             {
+                // della cartella che non si legge resta solo "..", per tornare indietro
+                Items.Clear();
+                if (CurrentPath != "/")
+                    Items.Add(new FtpItem { Name = "..", FullPath = NormalizeFtpPath(CurrentPath + "/.."), IsDirectory = true });
                 Fail($"Impossibile leggere la cartella {CurrentPath}", ex, askOnError);
             }
             finally
