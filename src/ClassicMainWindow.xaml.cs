@@ -866,8 +866,8 @@ public partial class ClassicMainWindow : RibbonWindow
         if (h == "--") h = "23";
         if (mi == "--") mi = "59";
 
-        var s = $"{y}-{mo}-{d} {h}:{mi}";
-        return DateTime.TryParseExact( s, "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt ) ? dt : null;
+        var s = $"{y}-{mo}-{d} {h}:{mi}:59";
+        return DateTime.TryParseExact( s, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt ) ? dt : null;
     }
 
     private void FilterResetDate_Click( object sender, RoutedEventArgs e )
@@ -942,7 +942,11 @@ public partial class ClassicMainWindow : RibbonWindow
 
             FileLogList.ItemsSource = filtered;
         }
-        catch { }
+        catch( Exception ex )
+        {
+            // il log non si legge: l'errore prende il posto della lista
+            FileLogList.ItemsSource = new[] { new TransferLogEntry { Timestamp = DateTime.Now, Direction = "ERROR", Message = $"Impossibile leggere il log: {ex.Message}" } };
+        }
     }
 
     #endregion

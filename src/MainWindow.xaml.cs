@@ -999,8 +999,8 @@ namespace FTPit
             if (h == "--") h = "23";
             if (mi == "--") mi = "59";
 
-            string str = $"{y}-{mo}-{d} {h}:{mi}";
-            if (DateTime.TryParseExact(str, "yyyy-MM-dd HH:mm",
+            string str = $"{y}-{mo}-{d} {h}:{mi}:59";
+            if (DateTime.TryParseExact(str, "yyyy-MM-dd HH:mm:ss",
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.None, out DateTime dt))
             {
@@ -1079,7 +1079,12 @@ namespace FTPit
 
                 FileLogList.ItemsSource = filtered;
             }
-            catch { System.Diagnostics.Debug.WriteLine("FTPit: Error to read LOG"); }
+            catch (Exception ex)
+            {
+                System.Diagnostics.Debug.WriteLine("FTPit: Error to read LOG");
+                // il log non si legge: l'errore prende il posto della lista
+                FileLogList.ItemsSource = new[] { new TransferLogEntry { Timestamp = DateTime.Now, Direction = "ERROR", Message = $"Impossibile leggere il log: {ex.Message}" } };
+            }
         }
     }
 }

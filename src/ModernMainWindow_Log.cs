@@ -100,7 +100,7 @@ namespace FTPit
             if (y == "--" || mo == "--" || d == "--") return null;
             if (h == "--") h = "23";
             if (mi == "--") mi = "59";
-            if (DateTime.TryParseExact($"{y}-{mo}-{d} {h}:{mi}", "yyyy-MM-dd HH:mm",
+            if (DateTime.TryParseExact($"{y}-{mo}-{d} {h}:{mi}:59", "yyyy-MM-dd HH:mm:ss",
                 System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var dt))
                 return dt;
             return null;
@@ -184,7 +184,11 @@ namespace FTPit
 
                 FileLogList.ItemsSource = filtered;
             }
-            catch { /* ignora errori lettura log */ }
+            catch (Exception ex)
+            {
+                // il log non si legge: l'errore prende il posto della lista
+                FileLogList.ItemsSource = new[] { new TransferLogEntry { Timestamp = DateTime.Now, Direction = "ERROR", Message = $"Impossibile leggere il log: {ex.Message}" } };
+            }
         }
 
         /// <summary>

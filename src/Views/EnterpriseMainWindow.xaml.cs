@@ -935,8 +935,8 @@ namespace FTPit
             if (hourStr == "--") hourStr = "23";
             if (minuteStr == "--") minuteStr = "59";
 
-            if (DateTime.TryParseExact($"{yearStr}-{monthStr}-{dayStr} {hourStr}:{minuteStr}",
-                "yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
+            if (DateTime.TryParseExact($"{yearStr}-{monthStr}-{dayStr} {hourStr}:{minuteStr}:59",
+                "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
                 return dt;
             return null;
         }
@@ -1013,7 +1013,11 @@ namespace FTPit
 
                 FileLogList.ItemsSource = filtered;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // il log non si legge: l'errore prende il posto della lista
+                FileLogList.ItemsSource = new[] { new TransferLogEntry { Timestamp = DateTime.Now, Direction = "ERROR", Message = $"Impossibile leggere il log: {ex.Message}" } };
+            }
         }
     }
 }
